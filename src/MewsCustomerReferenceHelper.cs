@@ -1,6 +1,5 @@
 using System;
 using System.Data.Entity;
-using Zalrotor.Core.Attributes;
 using Zalrotor.Core;
 using Zalrotor.Core.Definitions;
 using Zalrotor.Core.Services;

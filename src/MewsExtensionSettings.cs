@@ -2,7 +2,6 @@ using System;
 using Zalrotor.Core;
 using Zalrotor.Core.Definitions;
 using System.Data.Entity;
-using Zalrotor.Core.Attributes;
 using Zalrotor.Core.Entities;
 
 namespace Zalrotor.Pos.Extension.Mews
