@@ -124,7 +124,7 @@ namespace Zalrotor.Pos.ViewModel
         /// </summary>
         public static bool Show(string caption, string text, bool yesNo)
         {
-            Console.WriteLine($"[{caption}] {text}");
+            Console.WriteLine(caption == null ? text : $"{caption}: {text}");
             return yesNo && Console.ReadLine()?.Trim().ToLower() == "y";
         }
     }
