@@ -255,7 +255,7 @@ namespace Zalrotor.Pos.Extension.Mews
         /// </summary>
         private void ViewModel_OnBeforeTransactionExecuted(PosTransaction transaction, System.ComponentModel.CancelEventArgs cancelEventArgs)
         {
-            var receivables = ViewModel.CurrentTransaction.TransactionPayments.Where(x => x.PaymentTypeId == _settings.PaymentTypeId);
+            var receivables = ViewModel.CurrentTransaction.TransactionPayments.Where(x => x.PaymentTypeId == _settings?.PaymentTypeId);
             if (!receivables.Any())
             {
                 return;
@@ -336,7 +336,7 @@ namespace Zalrotor.Pos.Extension.Mews
             {
                 var content = await addOrderTask.Content.ReadAsStringAsync();
                 _log.LogError($"Cannot execute transaction because Mews order could not be sent: {addOrderTask.ReasonPhrase}, {content}" +
-                    $", payload {stringContent}");
+                    $", payload {json}");
             }
             return addOrderTask.IsSuccessStatusCode;
         }
@@ -376,16 +376,20 @@ namespace Zalrotor.Pos.Extension.Mews
                 _log.LogWarn($"Cannot convert tax rate '{transactionArticle.TaxRate}' to Mews tax rate code.");
             }
 
+            // Mews counts whole units, so a fractional quantity (1.5 of a weighed item) is sent as
+            // one unit at the price of the whole line.
+            var count = transactionArticle.Quantity % 1 == 0 ? transactionArticle.Quantity : Math.Sign(transactionArticle.Quantity);
+
             // Per-unit prices rounded to 2 places and made positive, so reversals with negative
             // amounts send positive unit prices. Example: NetPrice -30.00 for quantity -3 gives
             // 10.00.
-            var netPrice = Math.Abs(Math.Round(transactionArticle.NetPrice / transactionArticle.Quantity, 2));
-            var totalPrice = Math.Abs(Math.Round(transactionArticle.Price / transactionArticle.Quantity, 2));
+            var netPrice = Math.Abs(Math.Round(transactionArticle.NetPrice / count, 2));
+            var totalPrice = Math.Abs(Math.Round(transactionArticle.Price / count, 2));
 
             return new
             {
                 Name = transactionArticle.Title,
-                Count = (int)transactionArticle.Quantity,
+                Count = (int)count,
                 Amount = new
                 {
                     NetValue = _settings.UseNetEnvironment ? netPrice : (decimal?)null,

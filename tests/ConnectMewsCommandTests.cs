@@ -110,6 +110,11 @@ namespace Zalrotor.Pos.Extension.Mews.Tests
             _viewModel.CurrentTransaction = Sale(_ann.Id);
             Assert.True(_viewModel.FinishTransaction());
             Assert.Equal(new[] { "Beer 2 3.78 null EUR DE-S", "Book 3 3.12 null EUR DE-R", "Gift 1 6.0 null EUR " }, Posted(Mews.Orders[1]));
+
+            var weighed = _viewModel.CurrentTransaction = Sale(_ann.Id);
+            weighed.TransactionArticles[0].Quantity = 1.5m;
+            Assert.True(_viewModel.FinishTransaction());
+            Assert.Equal("Beer 1 7.56 null EUR DE-S", Posted(Mews.Orders[2]).First());
         }
 
         [Fact]
@@ -147,6 +152,12 @@ namespace Zalrotor.Pos.Extension.Mews.Tests
 
             Assert.Empty(Mews.Orders);
             Assert.Single(TransactionService.Items);
+
+            PosContext.BranchId = 3;
+            var unconfigured = new MainViewModel { CurrentTransaction = Sale(_ann.Id) };
+            new ConnectMewsCommand(unconfigured);
+            Assert.True(unconfigured.FinishTransaction());
+            Assert.Empty(Mews.Orders);
         }
 
         private static Core.Entities.Extension Entry(string typeName, int branchId, string accessToken, bool useNetEnvironment = false)
