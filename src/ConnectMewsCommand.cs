@@ -331,14 +331,14 @@ namespace Zalrotor.Pos.Extension.Mews
 
             var stringContent = new StringContent(json);
 
-            var addOrderTask = await HttpClient.PostAsync(BaseUrl + AddOrderUrlExtension, stringContent);
-            if (!addOrderTask.IsSuccessStatusCode)
+            var addOrderResponse = await HttpClient.PostAsync(BaseUrl + AddOrderUrlExtension, stringContent);
+            if (!addOrderResponse.IsSuccessStatusCode)
             {
-                var content = await addOrderTask.Content.ReadAsStringAsync();
-                _log.LogError($"Cannot execute transaction because Mews order could not be sent: {addOrderTask.ReasonPhrase}, {content}" +
+                var content = await addOrderResponse.Content.ReadAsStringAsync();
+                _log.LogError($"Cannot execute transaction because Mews order could not be sent: {addOrderResponse.ReasonPhrase}, {content}" +
                     $", payload {json}");
             }
-            return addOrderTask.IsSuccessStatusCode;
+            return addOrderResponse.IsSuccessStatusCode;
         }
 
         private string JsonFromTransaction(ITransaction transaction, Guid customerGuid)
