@@ -167,10 +167,10 @@ namespace Zalrotor.Pos.Extension.Mews
         public ServiceResult<IEnumerable<MewsCustomer>> Search(string searchText)
         {
             Guid? roomGuid = null;
-            Guid serviceGuid;
-            if (ResourceIdsByName.TryGetValue(searchText.ToLower(), out serviceGuid))
+            Guid resourceId;
+            if (ResourceIdsByName.TryGetValue(searchText.ToLower(), out resourceId))
             {
-                roomGuid = serviceGuid;
+                roomGuid = resourceId;
             }
             var message = JsonConvert.SerializeObject(new
             {
