@@ -343,7 +343,7 @@ namespace Zalrotor.Pos.Extension.Mews
 
         private string JsonFromTransaction(ITransaction transaction, Guid customerGuid)
         {
-            var customer = new
+            var order = new
             {
                 ClientToken = _settings.ClientToken,
                 AccessToken = _settings.AccessToken,
@@ -352,7 +352,7 @@ namespace Zalrotor.Pos.Extension.Mews
                 ServiceId = _settings.ServiceGuid,
                 Products = transaction.TransactionArticles.Select(x => JsonObjectFromTransactionArticle(x)),
             };
-            return JsonConvert.SerializeObject(customer);
+            return JsonConvert.SerializeObject(order);
         }
 
         private object JsonObjectFromTransactionArticle(ITransactionArticle transactionArticle)
