@@ -19,8 +19,7 @@ namespace Zalrotor.Pos.Extension.Mews
         {
             // A null ExtJson yields null here rather than an exception, so transactions never
             // linked to a guest read as unassigned.
-            var customerReference = transaction.ExtJson?.FromJson<Guid?>("MewsCustomer");
-            return customerReference == null ? (Guid?)null : customerReference;
+            return transaction.ExtJson?.FromJson<Guid?>("MewsCustomer");
         }
         public static void SetMewsCustomerReference(this ITransaction transaction, Guid? customerReference)
         {
